@@ -158,7 +158,7 @@ namespace LcdTrayConverter
             CancellationToken ct)
         {
             if (lcdFiles == null || lcdFiles.Count == 0)
-                return new ConvertSummary(0, 0, 0, Canceled: false, ElapsedTime: TimeSpan.Zero);
+                return new ConvertSummary(0, 0, 0, canceled: false, elapsed: TimeSpan.Zero);
 
             var sw = Stopwatch.StartNew();
 
@@ -228,7 +228,7 @@ namespace LcdTrayConverter
                 // the summary.
                 await Task.WhenAll(tasks);
                 sw.Stop();
-                return new ConvertSummary(total, success, fail, Canceled: false, ElapsedTime: sw.Elapsed);
+                return new ConvertSummary(total, success, fail, canceled: false, elapsed: sw.Elapsed);
             }
             catch (OperationCanceledException)
             {
