@@ -1,0 +1,6 @@
+namespace LcdTrayConverter
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}
