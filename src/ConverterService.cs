@@ -197,7 +197,8 @@ namespace LcdTrayConverter
                             return;
                         }
 
-                        await ProcessOneAsync(lcdPath, outDir, sortByNm, ct);
+                        if (!await ProcessOneAsync(lcdPath, outDir, sortByNm, ct))
+                            throw new IOException("変換失敗");
 
                         Interlocked.Increment(ref success);
                         var d = Interlocked.Increment(ref done);
@@ -240,12 +241,12 @@ namespace LcdTrayConverter
         // ============================================================
         //                    実処理
         // ============================================================
-        private async Task ProcessOneAsync(string lcdPath, string outputDir, bool sortByNm, CancellationToken ct)
+        private async Task<bool> ProcessOneAsync(string lcdPath, string outputDir, bool sortByNm, CancellationToken ct)
         {
             if (!File.Exists(lcdPath))
             {
                 _log($"[SKIP] なし：{lcdPath}");
-                return;
+                return false;
             }
 
             // Waits up to 60 s for exclusive access so a file still being written is not read
@@ -253,7 +254,7 @@ namespace LcdTrayConverter
             if (!await WaitFileReadyAsync(lcdPath, timeoutMs: 60_000, ct))
             {
                 _log($"[WARN] ロック解除タイムアウト：{lcdPath}");
-                return;
+                return false;
             }
 
             Directory.CreateDirectory(outputDir);
@@ -272,7 +273,7 @@ namespace LcdTrayConverter
             if (sample == null)
             {
                 _log("[WARN] ReadSample 失敗");
-                return;
+                return false;
             }
 
             // Sorting only reorders the list; index in the text follows the new order, not
@@ -291,6 +292,7 @@ namespace LcdTrayConverter
             File.Move(tmpFile, outFile);
 
             _log($"[OK] {outFile}{(sortByNm ? " (sorted)" : "")}");
+            return true;
         }
 
         private static async Task<bool> WaitFileReadyAsync(string path, int timeoutMs, CancellationToken ct)

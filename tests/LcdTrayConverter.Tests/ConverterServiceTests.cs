@@ -98,7 +98,8 @@ namespace LcdTrayConverter.Tests
         public async Task FailuresAreReportedAndCancellationEndsTheBatch()
         {
             var bad = WriteLcd("bad", "1\t1\t1\tnot-a-number\t500000\t5\tX\t0\t1\n");
-            await DropAsync(false, bad);
+            var failed = await DropAsync(false, bad, Path.Combine(_dir, "gone.lcd"));
+            Assert.Equal((0, 2), (failed.Success, failed.Fail));
             Assert.False(File.Exists(Path.Combine(_dir, "bad.txt")));
             Assert.Contains(_log, l => l.StartsWith("[WARN]"));
 
