@@ -173,10 +173,12 @@ namespace LcdTrayConverter
 
             foreach (var lcdPath in lcdFiles)
             {
-                ct.ThrowIfCancellationRequested();
+                // A cancelled batch starts no more files; the ones already running are awaited
+                // below, before the semaphore is disposed.
+                if (ct.IsCancellationRequested) break;
                 // Throttles task creation: the loop waits here until a running conversion releases
                 // a slot in its finally block.
-                await sem.WaitAsync(ct);
+                try { await sem.WaitAsync(ct); } catch (OperationCanceledException) { break; }
 
                 // Passing ct means a task cancelled before it starts never runs its body, so its
                 // slot is never released; WhenAll still ends by throwing cancellation.
@@ -228,6 +230,7 @@ namespace LcdTrayConverter
                 // Any rethrown cancellation surfaces here as OperationCanceledException and skips
                 // the summary.
                 await Task.WhenAll(tasks);
+                ct.ThrowIfCancellationRequested();
                 sw.Stop();
                 return new ConvertSummary(total, success, fail, canceled: false, elapsed: sw.Elapsed);
             }
