@@ -521,16 +521,18 @@ namespace LcdTrayConverter
                 SetDropStoppedVisual("停止中（キャンセル完了）");
 
                 Log($"[DROP] サマリ：total={summary.Total}, success={summary.Success}, fail={summary.Fail}, canceled=yes, elapsed={FormatTimeSpan(summary.Elapsed)}");
+                SetDropProgressUi(running: false);
             }
             catch (Exception ex)
             {
                 MessageBox.Show(this, ex.Message, "Drop変換エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                SetDropProgressUi(running: false);
             }
             finally
             {
-                // Runs on every exit path, including errors, so the panel, flags and cancel source
-                // always return to the idle state and another drop can start.
-                SetDropProgressUi(running: false);
+                // Runs on every exit path, including errors, so the flags and cancel source always
+                // return to the idle state and another drop can start; a finished run keeps its
+                // counts on the panel until then.
                 _isConvertingDrop = false;
                 _dropCts?.Dispose();
                 _dropCts = null;
