@@ -461,7 +461,7 @@ namespace LcdTrayConverter
 
                 // Logs every tenth file, the last one and every error, so large drops do not flood
                 // the log.
-                if (done % 10 == 0 || done == p.Total || p.Stage.StartsWith("err"))
+                if (done % 10 == 0 || done == p.Total || p.Stage.StartsWith("err", StringComparison.OrdinalIgnoreCase))
                     Log($"[DROP] {done}/{p.Total} {p.Stage} : {p.FileName}");
             });
 
