@@ -22,13 +22,13 @@ namespace LcdTrayConverter
                 int n = c.Points.Count;
 
                 sb.AppendLine("cvParam:");
-                sb.AppendLine($"{"   "}index: {ci}");
-                sb.AppendLine($"{"   "}id: {c.Name}");
+                sb.AppendLine($"   index: {ci}");
+                sb.AppendLine($"   id: {c.Name}");
                 sb.AppendLine("   binaryDataArray:");
                 sb.AppendLine("   cvParam: time array, minutes");
                 // The bracketed count is the number of points that follow; an empty chromatogram
                 // writes "[0] " with no values.
-                sb.Append($"{"   "}binary: [{n}] ");
+                sb.Append($"   binary: [{n}] ");
                 for (int i = 0; i < n; i++)
                 {
                     double t = c.Points[i].X;
@@ -39,7 +39,7 @@ namespace LcdTrayConverter
 
                 sb.AppendLine("   binaryDataArray:");
                 sb.AppendLine("   cvParam: intensity array, number of detector counts");
-                sb.Append($"{"   "}binary: [{n}] ");
+                sb.Append($"   binary: [{n}] ");
                 for (int i = 0; i < n; i++)
                 {
                     // Intensities are rounded to whole counts; Math.Round uses banker's rounding,
