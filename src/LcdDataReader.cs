@@ -120,10 +120,10 @@ namespace LcdTrayConverter
             string baseName,
             short compId)
         {
-            var nameY = "##" + GenerateID(eventInfo);
+            var transitionId = "##" + GenerateID(eventInfo);
 
             var comp = new CompoundData(
-                name: (string.IsNullOrEmpty(baseName) ? "" : baseName + " ") + nameY,
+                name: (string.IsNullOrEmpty(baseName) ? "" : baseName + " ") + transitionId,
                 id: compId - 1
             );
 
