@@ -103,8 +103,8 @@ namespace LcdTrayConverter
 
             var menu = new System.Windows.Forms.ContextMenuStrip();
             menu.Items.Add("開く", null, (_, __) => RestoreFromTray());
-            menu.Items.Add("開始", null, async (_, __) => { if (BtnStart.IsEnabled) BtnStart_Click(null, null); });
-            menu.Items.Add("停止", null, async (_, __) => { if (BtnStop.IsEnabled) BtnStop_Click(null, null); });
+            menu.Items.Add("開始", null, (_, __) => { if (BtnStart.IsEnabled) BtnStart_Click(null, null); });
+            menu.Items.Add("停止", null, (_, __) => { if (BtnStop.IsEnabled) BtnStop_Click(null, null); });
             menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
             menu.Items.Add("終了", null, (_, __) => QuitApp());
             _tray.ContextMenuStrip = menu;
