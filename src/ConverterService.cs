@@ -173,11 +173,11 @@ namespace LcdTrayConverter
 
             foreach (var lcdPath in lcdFiles)
             {
-                // A cancelled batch starts no more files; the ones already running are awaited
-                // below, before the semaphore is disposed.
-                if (ct.IsCancellationRequested) break;
                 // Throttles task creation: the loop waits here until a running conversion releases
                 // a slot in its finally block.
+                // A cancelled token, also one cancelled before this wait, ends the loop here: no
+                // more files start, and the running ones are awaited below before the semaphore
+                // is disposed.
                 try { await sem.WaitAsync(ct); } catch (OperationCanceledException) { break; }
 
                 // Passing ct means a task cancelled before it starts never runs its body, so its
