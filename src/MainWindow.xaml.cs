@@ -439,8 +439,9 @@ namespace LcdTrayConverter
                 // Only terminal stages count: "done" is a success, any stage starting with "err"
                 // (any case) is a failure, and every other stage is ignored without touching the
                 // UI.
+                bool isError = p.Stage.StartsWith("err", StringComparison.OrdinalIgnoreCase);
                 if (p.Stage == "done") success++;
-                else if (p.Stage.StartsWith("err", StringComparison.OrdinalIgnoreCase)) fail++;
+                else if (isError) fail++;
                 else return;
 
                 int done = p.Done;
@@ -461,7 +462,7 @@ namespace LcdTrayConverter
 
                 // Logs every tenth file, the last one and every error, so large drops do not flood
                 // the log.
-                if (done % 10 == 0 || done == p.Total || p.Stage.StartsWith("err", StringComparison.OrdinalIgnoreCase))
+                if (done % 10 == 0 || done == p.Total || isError)
                     Log($"[DROP] {done}/{p.Total} {p.Stage} : {p.FileName}");
             });
 
